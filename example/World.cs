@@ -17,8 +17,8 @@ public class World
     public readonly ZNetScene Scene;
     public readonly Player Player;
     public readonly Feast Feast;
-    public readonly Inventory Chest;
-    public readonly Inventory Tomb;
+    public readonly Container Chest;
+    public readonly Container Tomb;
 
     static World()
     {
@@ -53,11 +53,11 @@ public class World
         main.AddComponent<ZoneSystem>();
         main.SetActive(true);
         Player = new GameObject("Player").AddComponent<Player>();
-        Feast = Object.Instantiate(Piece, new Vector3(0f, 0f, 1.5f), Quaternion.identity).GetComponent<Feast>();
-        Chest = new GameObject("piece_chest").AddComponent<Container>().GetInventory();
+        Feast = Place(5);
+        Chest = new GameObject("piece_chest").AddComponent<Container>();
         GameObject tomb = new GameObject("Player_tombstone");
         tomb.AddComponent<TombStone>();
-        Tomb = tomb.AddComponent<Container>().GetInventory();
+        Tomb = tomb.AddComponent<Container>();
     }
 
     public static ItemDrop Item(string prefab, string name, float food, int stack)
@@ -85,6 +85,34 @@ public class World
         food.m_itemData.m_shared.m_buildPieces = new PieceTable();
         food.m_itemData.m_shared.m_buildPieces.m_pieces.Add(piece);
         return piece;
+    }
+
+    // A feast placed just in front of the player, with its servings left.
+    public Feast Place(int servings)
+    {
+        Feast feast = Object.Instantiate(Piece, new Vector3(0f, 0f, 1.5f), Quaternion.identity).GetComponent<Feast>();
+        feast.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_value, servings);
+        return feast;
+    }
+
+    // The player's empty slots filled up with bread.
+    public void Fill()
+    {
+        while (Player.GetInventory().AddItem(Bread.m_itemData)) continue;
+    }
+
+    public void Give(int portions)
+    {
+        Player.GetInventory().AddItem(Piece.name + "_Portion", portions, 1, 0, 0L, "", false, true);
+    }
+
+    // The inventory saved and loaded again, as on the next login.
+    public static void Reload(Inventory inventory)
+    {
+        ZPackage pkg = new ZPackage();
+        inventory.Save(pkg);
+        pkg.SetPos(0);
+        inventory.Load(pkg);
     }
 
     public int Left(Feast feast)

@@ -53,21 +53,16 @@ namespace BepInEx.Configuration
         {
             object entry;
             if (!m_entries.TryGetValue(section + "." + key, out entry))
-                m_entries[section + "." + key] = entry = new ConfigEntry<T>(defaultValue, configDescription);
+                m_entries[section + "." + key] = entry = new ConfigEntry<T>(defaultValue);
             return (ConfigEntry<T>)entry;
         }
     }
 
     public class ConfigEntry<T>
     {
-        public readonly ConfigDescription Description;
         private T m_value;
 
-        internal ConfigEntry(T value, ConfigDescription description)
-        {
-            m_value = value;
-            Description = description;
-        }
+        internal ConfigEntry(T value) { m_value = value; }
 
         public event EventHandler SettingChanged;
 

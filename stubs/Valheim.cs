@@ -127,10 +127,13 @@ public class ObjectDB : MonoBehaviour
         foreach (GameObject item in m_items) m_itemByHash[item.name.GetStableHashCode()] = item;
     }
 
-    public GameObject GetItemPrefab(string name)
+    public GameObject GetItemPrefab(string name) { return Find(m_itemByHash, name); }
+
+    // Prefabs are looked up by the stable hash of their name.
+    internal static GameObject Find(Dictionary<int, GameObject> byHash, string name)
     {
-        GameObject item;
-        return m_itemByHash.TryGetValue(name.GetStableHashCode(), out item) ? item : null;
+        GameObject prefab;
+        return byHash.TryGetValue(name.GetStableHashCode(), out prefab) ? prefab : null;
     }
 }
 
@@ -146,11 +149,7 @@ public class ZNetScene : MonoBehaviour
         foreach (GameObject prefab in m_prefabs) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
-    public GameObject GetPrefab(string name)
-    {
-        GameObject prefab;
-        return m_namedPrefabs.TryGetValue(name.GetStableHashCode(), out prefab) ? prefab : null;
-    }
+    public GameObject GetPrefab(string name) { return ObjectDB.Find(m_namedPrefabs, name); }
 }
 
 public class ZNetView : MonoBehaviour
