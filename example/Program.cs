@@ -13,7 +13,7 @@ public static class Program
     {
         w = new World();
         Player player = w.Player;
-        GameObject portion = ObjectDB.instance.GetItemPrefab(World.Piece.name + "_Portion");
+        GameObject portion = ObjectDB.instance.GetItemPrefab(World.PortionName);
         ItemDrop.ItemData one = portion.GetComponent<ItemDrop>().m_itemData;
         Console.WriteLine("Registered " + portion.name + ": \"" + one.m_shared.m_name + "\", stack " + one.m_shared.m_maxStackSize
             + ", lasts " + one.m_shared.m_foodBurnTime + " s, icon " + one.m_shared.m_icons[0].name

@@ -12,6 +12,9 @@ public class World
     public static readonly ItemDrop Bread;
     public static readonly GameObject Piece;
 
+    // The name the plug-in gives the feast's portion prefab.
+    public static string PortionName { get { return Piece.name + "_Portion"; } }
+
     public readonly FeastPortionsPlugin Plugin;
     public readonly ObjectDB Db;
     public readonly ZNetScene Scene;
@@ -79,8 +82,7 @@ public class World
         piece.transform.parent = Prefabs.transform;
         piece.AddComponent<ZNetView>();
         piece.AddComponent<Feast>().m_foodItem = food;
-        piece.AddComponent<Piece>().m_resources = new Piece.Requirement[] { new Piece.Requirement() };
-        piece.GetComponent<Piece>().m_resources[0].m_resItem = food;
+        piece.AddComponent<Piece>().m_resources = new Piece.Requirement[] { new Piece.Requirement { m_resItem = food } };
         piece.AddComponent<WearNTear>();
         food.m_itemData.m_shared.m_buildPieces = new PieceTable();
         food.m_itemData.m_shared.m_buildPieces.m_pieces.Add(piece);
@@ -103,7 +105,7 @@ public class World
 
     public void Give(int portions)
     {
-        Player.GetInventory().AddItem(Piece.name + "_Portion", portions, 1, 0, 0L, "", false, true);
+        Player.GetInventory().AddItem(PortionName, portions, 1, 0, 0L, "", false, true);
     }
 
     // The inventory saved and loaded again, as on the next login.
@@ -123,7 +125,7 @@ public class World
     public ItemDrop.ItemData Portions()
     {
         foreach (ItemDrop.ItemData item in Player.GetInventory().GetAllItems())
-            if (item.m_dropPrefab.name == Piece.name + "_Portion") return item;
+            if (item.m_dropPrefab.name == PortionName) return item;
         return null;
     }
 
