@@ -78,10 +78,11 @@ public static class Program
         Do("Portion into a destroyed chest's inventory", () => chest.AddItem(one));
         Inventory saved = new Inventory(2, 1);
         saved.AddItem(World.Food.m_itemData);
-        saved.AddItem(World.Bread.m_itemData);
+        saved.AddItem(one);
         World.Reload(saved);
-        Console.WriteLine("A saved feast and bread loaded as: " + saved.GetItemAt(0, 0).m_shared.m_name + " ("
-            + saved.GetItemAt(0, 0).m_dropPrefab.name + "), " + saved.GetItemAt(1, 0).m_shared.m_name);
+        Console.WriteLine("A saved feast and portion loaded as: " + Localization.instance.Localize(saved.GetItemAt(0, 0).m_shared.m_name) + " ("
+            + saved.GetItemAt(0, 0).m_dropPrefab.name + "), " + saved.GetItemAt(1, 0).m_shared.m_name + " ("
+            + saved.GetItemAt(1, 0).m_dropPrefab.name + ")");
 
         w.Set("01 General", "DropAsFeast", false);
         Do("Drop 1 portion, DropAsFeast off", () => player.DropItem(player.GetInventory(), w.Portions(), 1));

@@ -449,8 +449,8 @@ namespace FeastPortions
             private static void Postfix(ZNetScene __instance) { Register(__instance); }
         }
 
-        // Loaded items whose drop prefab is a feast's food are turned into
-        // that feast's portions.
+        // Loaded portions take their feast's portion data; a feast's own
+        // item stays a feast.
         [HarmonyPatch(typeof(Inventory), "Load", new Type[] { typeof(ZPackage) })]
         private static class Inventory_Load_Patch
         {
@@ -460,7 +460,7 @@ namespace FeastPortions
                 {
                     if (item == null || item.m_dropPrefab == null) continue;
                     FeastInfo info;
-                    if (!_byFood.TryGetValue(item.m_dropPrefab.name, out info)) continue;
+                    if (!_byPortion.TryGetValue(item.m_dropPrefab.name, out info)) continue;
                     item.m_shared = info.Shared;
                     item.m_dropPrefab = info.Portion;
                 }

@@ -261,14 +261,15 @@ public class ChestAndLoadTests : WorldTest
     }
 
     [Fact]
-    public void LoadedFeastFoodBecomesItsPortion()
+    public void LoadedFeastStaysAFeastAndPortionAPortion()
     {
         Inventory saved = new Inventory(2, 1);
         saved.AddItem(World.Food.m_itemData);
-        saved.AddItem(World.Bread.m_itemData);
+        saved.AddItem(PortionItem);
         World.Reload(saved);
-        Assert.Same(PortionItem.m_shared, saved.GetItemAt(0, 0).m_shared);
-        Assert.Same(PortionItem.m_dropPrefab, saved.GetItemAt(0, 0).m_dropPrefab);
-        Assert.Same(World.Bread.gameObject, saved.GetItemAt(1, 0).m_dropPrefab);
+        Assert.Same(World.Food.gameObject, saved.GetItemAt(0, 0).m_dropPrefab);
+        Assert.Same(World.Food.m_itemData.m_shared, saved.GetItemAt(0, 0).m_shared);
+        Assert.Same(PortionItem.m_shared, saved.GetItemAt(1, 0).m_shared);
+        Assert.Same(PortionItem.m_dropPrefab, saved.GetItemAt(1, 0).m_dropPrefab);
     }
 }
