@@ -20,8 +20,6 @@ namespace FeastPortions
 
         private static readonly Dictionary<string, FeastInfo> _byPiece =
             new Dictionary<string, FeastInfo>(StringComparer.Ordinal);
-        private static readonly Dictionary<string, FeastInfo> _byFood =
-            new Dictionary<string, FeastInfo>(StringComparer.Ordinal);
         private static readonly Dictionary<string, FeastInfo> _byPortion =
             new Dictionary<string, FeastInfo>(StringComparer.Ordinal);
 
@@ -160,7 +158,6 @@ namespace FeastPortions
                 shared.m_icons = new Sprite[] { SliceIcon(shared.m_icons[0]) };
             Dress(info);
             _byPiece[piece.name] = info;
-            _byFood[food.gameObject.name] = info;
             _byPortion[portion.name] = info;
             return info;
         }
