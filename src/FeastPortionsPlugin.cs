@@ -136,12 +136,12 @@ namespace FeastPortions
             if (food == null || food.m_itemData == null || food.m_itemData.m_shared == null ||
                 food.m_itemData.m_shared.m_food <= 0f) return null;
             Piece build = piece.GetComponent<Piece>();
-            ItemDrop meat = null;
+            ItemDrop resource = null;
             if (build != null && build.m_resources != null)
                 foreach (Piece.Requirement req in build.m_resources)
-                    if (req != null && req.m_resItem != null) { meat = req.m_resItem; break; }
-            if (meat == null) return null;
-            GameObject portion = UnityEngine.Object.Instantiate(meat.gameObject, Root(), false);
+                    if (req != null && req.m_resItem != null) { resource = req.m_resItem; break; }
+            if (resource == null) return null;
+            GameObject portion = UnityEngine.Object.Instantiate(resource.gameObject, Root(), false);
             portion.name = piece.name + "_Portion";
             ItemDrop drop = portion.GetComponent<ItemDrop>();
             ItemDrop.ItemData.SharedData shared = (ItemDrop.ItemData.SharedData)_memberwiseClone.Invoke(food.m_itemData.m_shared, null);
